@@ -140,10 +140,7 @@ public class FlightCamera
     public enum Modes
     {
         AUTO,
-        FREE,
-        ORBITAL,
-        CHASE,
-        LOCKED
+        FREE
     }
 
     /// <summary>

@@ -32,6 +32,20 @@ namespace PolyhedronPQS.Tests
         }
 
         [Fact]
+        public void PullTurnsWithTheBody()
+        {
+            HostBody body = Game.Body("turned body", "faces = 6", "surfaceGravity = true", "gravitySmoothing = 0");
+            body.Pqs.transform.rotation = UnityEngine.Quaternion.AngleAxis(45.0f, UnityEngine.Vector3.up);
+            UnityEngine.Vector3 slant = body.Pqs.transform.TransformDirection(new UnityEngine.Vector3(0.8f, 0.4f, 0f));
+            Vector3d point = Game.Unit(slant.x, slant.y, slant.z) * (R + Game.Offset(body, 1, 0.5, 0));
+
+            Vector3d g = FlightGlobals.getGeeForceAtPosition(point, body.Body);
+
+            // The body's +X face, turned 45° about its y axis, faces (√½, 0, −√½).
+            Game.Near(-Game.G * Math.Sqrt(0.5), 0.0, Game.G * Math.Sqrt(0.5), g, 1e-4);
+        }
+
+        [Fact]
         public void StockGravityStaysWhereTheModHasNoSay()
         {
             HostBody plain = Host.MakeBody("plain", R, 1.0, null);
