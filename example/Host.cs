@@ -36,7 +36,6 @@ namespace PolyhedronPQS.Example
             HostBody made = new HostBody();
             made.Pqs = new GameObject(name).AddComponent<PQS>();
             made.Pqs.radius = radius;
-            made.Pqs.radiusMin = radius;
             made.Body = new CelestialBody();
             made.Body.pqsController = made.Pqs;
             made.Body.gMagnitudeAtCenter = geeASL * StandardGravity * radius * radius;
@@ -79,12 +78,9 @@ namespace PolyhedronPQS.Example
                 {
                     continue;
                 }
-                lock (startedOnce)
+                if (addon.once && !startedOnce.Add(type))
                 {
-                    if (addon.once && !startedOnce.Add(type))
-                    {
-                        continue;
-                    }
+                    continue;
                 }
                 holder.AddComponent(type);
             }
