@@ -65,6 +65,17 @@ namespace PolyhedronPQS.Example
         }
 
         /// <summary>
+        /// The up axis of the flight camera's rest frame in a mode, for the active vessel.
+        /// </summary>
+        public static Vector3d CameraUp(FlightCamera.Modes mode)
+        {
+            FlightCamera.fetch = new FlightCamera();
+            FlightCamera.fetch.mode = mode;
+            Vector3 up = FlightCamera.fetch.GetCameraFoR() * Vector3.up;
+            return new Vector3d(up.x, up.y, up.z);
+        }
+
+        /// <summary>
         /// Starts the mod's addons for a scene on one new object, as the game does: an addon
         /// marked once starts only the first time its scene opens.
         /// </summary>

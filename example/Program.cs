@@ -98,12 +98,9 @@ namespace PolyhedronPQS.Example
             vessel.mainBody = made.Body;
             vessel.position = directions[0] * (radius + offsets[0]);
             FlightGlobals.ActiveVessel = vessel;
-            FlightCamera.fetch = new FlightCamera();
             foreach (FlightCamera.Modes mode in new[] { FlightCamera.Modes.FREE, FlightCamera.Modes.AUTO })
             {
-                FlightCamera.fetch.mode = mode;
-                Vector3 up = FlightCamera.fetch.GetCameraFoR() * Vector3.up;
-                Console.WriteLine("camera up in " + mode + ": " + V(new Vector3d(up.x, up.y, up.z)));
+                Console.WriteLine("camera up in " + mode + ": " + V(Host.CameraUp(mode)));
             }
 
             made.Pqs.visibleRadius = 0.0;

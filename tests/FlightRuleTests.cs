@@ -51,10 +51,9 @@ namespace PolyhedronPQS.Tests
         public void CameraKeepsTheStockFrameWhenAlignmentIsOff()
         {
             HostBody body = Game.Body("camera off", "faces = 6", "surfaceGravity = true", "alignCamera = false");
+            FlightGlobals.ActiveVessel = new Vessel { mainBody = body.Body, position = Game.Surface(body, 1, 0, 0) };
 
-            Vector3d up = Game.CameraUp(body, Game.Surface(body, 1, 0, 0), FlightCamera.Modes.FREE);
-
-            Game.Near(0.0, 1.0, 0.0, up, 0.0);
+            Game.Near(0.0, 1.0, 0.0, Host.CameraUp(FlightCamera.Modes.FREE), 0.0);
         }
 
         [Fact]

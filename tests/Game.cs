@@ -61,17 +61,6 @@ namespace PolyhedronPQS.Tests
             return Unit(x, y, z) * (Radius + Offset(body, x, y, z));
         }
 
-        /// <summary>
-        /// The up axis of the camera's rest frame in this mode, with the vessel at a body's point.
-        /// </summary>
-        public static Vector3d CameraUp(HostBody body, Vector3d position, FlightCamera.Modes mode)
-        {
-            FlightGlobals.ActiveVessel = new Vessel { mainBody = body.Body, position = position };
-            FlightCamera.fetch = new FlightCamera { mode = mode };
-            UnityEngine.Vector3 up = FlightCamera.fetch.GetCameraFoR() * UnityEngine.Vector3.up;
-            return new Vector3d(up.x, up.y, up.z);
-        }
-
         public static void Near(double x, double y, double z, Vector3d actual, double tolerance)
         {
             Assert.Equal(x, actual.x, tolerance);

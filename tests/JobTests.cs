@@ -111,10 +111,10 @@ namespace PolyhedronPQS.Tests
         public void J9_FreeCameraStandsOnTheFace()
         {
             HostBody body = Game.Body("J9", "faces = 6", "surfaceGravity = true", "gravitySmoothing = 0");
-            Vector3d point = Game.Surface(body, 1, 0.5, 0);
+            FlightGlobals.ActiveVessel = new Vessel { mainBody = body.Body, position = Game.Surface(body, 1, 0.5, 0) };
 
-            Game.Near(1.0, 0.0, 0.0, Game.CameraUp(body, point, FlightCamera.Modes.FREE), 1e-5);
-            Game.Near(0.0, 1.0, 0.0, Game.CameraUp(body, point, FlightCamera.Modes.AUTO), 1e-5);
+            Game.Near(1.0, 0.0, 0.0, Host.CameraUp(FlightCamera.Modes.FREE), 1e-5);
+            Game.Near(0.0, 1.0, 0.0, Host.CameraUp(FlightCamera.Modes.AUTO), 1e-5);
         }
 
         [Fact]
