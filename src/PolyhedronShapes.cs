@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace PolyhedronPQS
 {
@@ -166,8 +167,10 @@ namespace PolyhedronPQS
             }
 
             // Allow one-liners: `Macaroni { angle = 90 length = 6 }` with the
-            // braces riding along on a long line.
-            raw = raw.Replace("{", " ").Replace("}", " ").Trim();
+            // braces riding along on a long line. Semicolons, and commas that do not stand
+            // between two digits, separate pairs, so "length = 6,steps = 8; angle=45" sets all
+            // three while "1,5" stays one number.
+            raw = Regex.Replace(raw.Replace("{", " ").Replace("}", " "), @";|(?<!\d),|,(?!\d)", " ").Trim();
 
             // The first word is the value of the given name; whatever follows
             // it is read as further name = value pairs.
@@ -194,13 +197,10 @@ namespace PolyhedronPQS
                 problems.Add(problem);
             }
 
-            // Commas and semicolons separate pairs here, so "length = 6, steps = 8; angle=45" sets
-            // all three.
             if (rest.Length > 0)
             {
                 // `=` on its own counts as whitespace, so `name = value` and `name=value` both split cleanly.
-                string[] parts = rest.Replace("=", " = ").Replace(",", " ")
-                                     .Replace(";", " ").Split(new[] { ' ', '\t' },
+                string[] parts = rest.Replace("=", " = ").Split(new[] { ' ', '\t' },
                                          StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < parts.Length;)
                 {

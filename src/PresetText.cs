@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace PolyhedronPQS
 {
@@ -18,8 +19,9 @@ namespace PolyhedronPQS
 			int comment = raw.IndexOf("//", StringComparison.Ordinal);
 			// The comment is cut first, so an "=" or a word inside it is never read as a setting.
 			if (comment >= 0) raw = raw.Substring(0, comment);
-			// Braces become breaks, so a value written right before a brace still ends there.
-			raw = raw.Replace("{", " ").Replace("}", " ").Trim();
+			// Braces become breaks, so a value written right before a brace still ends there. So do
+			// semicolons and commas that do not stand between two digits, so "1,5" stays one number.
+			raw = Regex.Replace(raw.Replace("{", " ").Replace("}", " "), @";|(?<!\d),|,(?!\d)", " ").Trim();
 			// The first setting's value ends at the first break or at its own "="
 			int cut = raw.Length;
 			// Example: name "steps" and raw "6 roundEnds = on" give first "6" for steps and rest
@@ -39,7 +41,7 @@ namespace PolyhedronPQS
 			if (rest.Length > 0)
 			{
 				// "=" is split off as a word of its own
-				string[] words = rest.Replace("=", " = ").Replace(",", " ").Replace(";", " ").Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+				string[] words = rest.Replace("=", " = ").Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 				int i = 0;
 				while (i < words.Length)
 				{
