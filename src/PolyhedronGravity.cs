@@ -140,9 +140,15 @@ namespace PolyhedronPQS
                 // A rest frame whose up axis points against the gravity.
                 Vector3 upAxis = (Vector3)(gravity * (-1.0 / length));
                 // The forward axis is the down direction turned 90 degrees about an axis
-                // perpendicular to it, so it lies across upAxis.
+                // perpendicular to it, so it lies across upAxis. Where upAxis lies along the world's
+                // vertical, that cross product is zero and the world's right axis serves instead.
+                Vector3 across = Vector3.Cross(Vector3.up, upAxis);
+                if (across.sqrMagnitude < 1e-10f)
+                {
+                    across = Vector3.right;
+                }
                 __result = Quaternion.LookRotation(
-                    Quaternion.AngleAxis(90.0f, Vector3.Cross(Vector3.up, upAxis)) * -upAxis, upAxis);
+                    Quaternion.AngleAxis(90.0f, across) * -upAxis, upAxis);
             }
             catch (Exception e)
             {

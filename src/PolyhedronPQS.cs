@@ -35,9 +35,12 @@ namespace PolyhedronPQS {
                 if (!(magnitude > 1e-12)) return;
 
                 Vector3 up = (Vector3)(gravity * -(1 / magnitude));
+                // Along the world's vertical the cross product is zero; the right axis serves then.
+                Vector3 across = Vector3.Cross(Vector3.up, up);
+                if (across.sqrMagnitude < 1e-10f) across = Vector3.right;
                 __result = Quaternion.LookRotation(
                     Quaternion.AngleAxis(
-                        90f, Vector3.Cross(Vector3.up, up)) * -up,
+                        90f, across) * -up,
                     up);
             } catch (Exception e) {
                 // Logged only once, since the postfix runs every frame. __result is assigned last,
