@@ -89,9 +89,11 @@ namespace PolyhedronPQS.Tests
             HostBody body = Game.Body("J7", "GeometricPreset = CYLINDER",
                 "Cylinder { verticalRadius = 1,5 steps = 8f J7height = 3 }");
             HostBody unknown = Game.Body("J7 unknown", "GeometricPreset = J7torus");
+            HostBody later = Game.Body("J7 later", "GeometricPreset = Cylinder", "Cylinder { steps = 8, verticalRadius = 1,5 }");
 
             double corner = Math.Sqrt(Math.Pow(1.0 / Math.Cos(Math.PI / 8.0), 2.0) + 1.5 * 1.5);
             Assert.Equal(R * (1.5 / corner - 1.0), Game.Offset(body, 0, 1, 0), 1.0);
+            Assert.Equal(R * (1.5 / corner - 1.0), Game.Offset(later, 0, 1, 0), 1.0);
             Assert.NotEmpty(Game.Logged("[Warning] [PolyhedronPQS] Cylinder { }: \"J7height\" is not a setting of this shape"));
             Assert.Single(Game.Logged("GeometricPreset = \"J7torus\" is not a shape"));
             Assert.Equal(0.0, Game.Offset(unknown, 1, 1, 1));
@@ -115,6 +117,8 @@ namespace PolyhedronPQS.Tests
 
             Game.Near(1.0, 0.0, 0.0, Host.CameraUp(FlightCamera.Modes.FREE), 1e-5);
             Game.Near(0.0, 1.0, 0.0, Host.CameraUp(FlightCamera.Modes.AUTO), 1e-5);
+            FlightGlobals.ActiveVessel.position = Game.Surface(body, 0.5, 1, 0);
+            Game.Near(0.0, 1.0, 0.0, Host.CameraUp(FlightCamera.Modes.FREE), 1e-5);
         }
 
         [Fact]
