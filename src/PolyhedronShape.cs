@@ -206,14 +206,14 @@ namespace PolyhedronPQS
             double sumX = 0.0;
             double sumY = 0.0;
             double sumZ = 0.0;
-            double survey = p - 1.0;
+            double weightPower = p - 1.0;
 
             for (int i = 0; i < nx.Length; i++)
             {
                 double v = nx[i] * x + ny[i] * y + nz[i] * z;
                 if (v > 0)
                 {
-                    double w = Math.Pow(v / max, survey);
+                    double w = Math.Pow(v / max, weightPower);
                     sumX += w * nx[i];
                     sumY += w * ny[i];
                     sumZ += w * nz[i];
@@ -362,8 +362,8 @@ namespace PolyhedronPQS
                 // then completes an orthonormal frame on the tangent plane.
                 double ax = Math.Abs(x) < 0.9 ? 1.0 : 0.0;
                 double ay = Math.Abs(x) < 0.9 ? 0.0 : 1.0;
-                double tx = y * 0.0 - z * ay;
-                double ty = z * ax - x * 0.0;
+                double tx = -z * ay;
+                double ty = z * ax;
                 double tz = x * ay - y * ax;
                 double tl = Math.Sqrt(tx * tx + ty * ty + tz * tz);
                 tx /= tl;
@@ -385,25 +385,24 @@ namespace PolyhedronPQS
                         if (i == 0 && j == 0)
                             continue;
 
-                        // These locals hide the corner arrays of the same names; each candidate is
-                        // the point moved i and j steps along t and b, then projected back onto
-                        // the sphere.
-                        double cx = x + step * (i * tx + j * bx);
-                        double cy = y + step * (i * ty + j * by);
-                        double cz = z + step * (i * tz + j * bz);
+                        // Each candidate is the point moved i and j steps along t and b, then
+                        // projected back onto the sphere.
+                        double qx = x + step * (i * tx + j * bx);
+                        double qy = y + step * (i * ty + j * by);
+                        double qz = z + step * (i * tz + j * bz);
 
-                        double cl = Math.Sqrt(cx * cx + cy * cy + cz * cz);
-                        cx /= cl;
-                        cy /= cl;
-                        cz /= cl;
+                        double ql = Math.Sqrt(qx * qx + qy * qy + qz * qz);
+                        qx /= ql;
+                        qy /= ql;
+                        qz /= ql;
 
-                        double v = sign * UnitRadius(cx, cy, cz, p);
+                        double v = sign * UnitRadius(qx, qy, qz, p);
                         if (v > best)
                         {
                             best = v;
-                            bestX = cx;
-                            bestY = cy;
-                            bestZ = cz;
+                            bestX = qx;
+                            bestY = qy;
+                            bestZ = qz;
                         }
                     }
                 }
@@ -464,13 +463,13 @@ namespace PolyhedronPQS
         private static List<double[]> Tetrahedron()
         {
             double r = Math.Sqrt(8.0) / 3.0;
-            List<double[]> vertices = new List<double[]> { new[] { 0.0, -1.0, 0.0 } };
+            List<double[]> normals = new List<double[]> { new[] { 0.0, -1.0, 0.0 } };
             for (int i = 0; i < 3; i++)
             {
                 double a = 2.0 * Math.PI * i / 3.0;
-                vertices.Add(new[] { r * Math.Cos(a), 1.0 / 3.0, r * Math.Sin(a) });
+                normals.Add(new[] { r * Math.Cos(a), 1.0 / 3.0, r * Math.Sin(a) });
             }
-            return vertices;
+            return normals;
         }
 
         private static List<double[]> Cube()
@@ -489,12 +488,12 @@ namespace PolyhedronPQS
         private static List<double[]> Octahedron()
         {
             double[] a = { -1.0, 1.0 };
-            List<double[]> vertices = new List<double[]>();
+            List<double[]> normals = new List<double[]>();
             foreach (double x in a)
                 foreach (double y in a)
                     foreach (double z in a)
-                        AddNormalized(vertices, x, y, z);
-            return vertices;
+                        AddNormalized(normals, x, y, z);
+            return normals;
         }
 
         /// <summary>
@@ -505,15 +504,15 @@ namespace PolyhedronPQS
         {
             double g = (1.0 + Math.Sqrt(5.0)) / 2.0;
             double[] a = { -1.0, 1.0 };
-            List<double[]> vertices = new List<double[]>();
+            List<double[]> normals = new List<double[]>();
             foreach (double x in a)
                 foreach (double y in a)
                 {
-                    AddNormalized(vertices, 0.0, x, y * g);
-                    AddNormalized(vertices, x, y * g, 0.0);
-                    AddNormalized(vertices, y * g, 0.0, x);
+                    AddNormalized(normals, 0.0, x, y * g);
+                    AddNormalized(normals, x, y * g, 0.0);
+                    AddNormalized(normals, y * g, 0.0, x);
                 }
-            return vertices;
+            return normals;
         }
 
         /// <summary>
@@ -525,17 +524,17 @@ namespace PolyhedronPQS
             double g = (1.0 + Math.Sqrt(5.0)) / 2.0;
             double h = 1.0 / g;
             double[] a = { -1.0, 1.0 };
-            List<double[]> vertices = new List<double[]>();
+            List<double[]> normals = new List<double[]>();
             foreach (double x in a)
                 foreach (double y in a)
                 {
                     foreach (double z in a)
-                        AddNormalized(vertices, x, y, z);
-                    AddNormalized(vertices, 0.0, x * h, y * g);
-                    AddNormalized(vertices, x * h, y * g, 0.0);
-                    AddNormalized(vertices, y * g, 0.0, x * h);
+                        AddNormalized(normals, x, y, z);
+                    AddNormalized(normals, 0.0, x * h, y * g);
+                    AddNormalized(normals, x * h, y * g, 0.0);
+                    AddNormalized(normals, y * g, 0.0, x * h);
                 }
-            return vertices;
+            return normals;
         }
 
         /// <summary>
