@@ -574,7 +574,7 @@ namespace PolyhedronPQS
                         {
                             continue;
                         }
-                        double d = Math.Sqrt((double)(a * a + b * b + c * c));
+                        double d = Math.Sqrt(a * a + b * b + c * c);
                         list.Add(new[] { a / d, b / d, c / d });
                     }
             // Each side's direction and the direction halfway to the next one.
@@ -622,11 +622,11 @@ namespace PolyhedronPQS
                 // When the new sample is better, it replaces the worst of the eight kept ones,
                 // taking the first found on ties.
                 int worst = 0;
-                for (int i2 = 1; i2 < 8; i2++)
+                for (int j = 1; j < 8; j++)
                 {
-                    if (keepValue[i2] < keepValue[worst])
+                    if (keepValue[j] < keepValue[worst])
                     {
-                        worst = i2;
+                        worst = j;
                     }
                 }
                 if (v > keepValue[worst])

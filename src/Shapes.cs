@@ -24,9 +24,7 @@ namespace PolyhedronPQS
             half = 0.5 * length;
             if (!straight)
             {
-                // This local is half the bend angle and hides the half-length field inside this
-                // block.
-                double half = 0.5 * theta;
+                double halfAngle = 0.5 * theta;
                 // ring is the radius of the arc whose length is the tube length: length 6 at 90
                 // degrees gives 6 / 1.571 = 3.82.
                 ring = length / theta;
@@ -34,9 +32,9 @@ namespace PolyhedronPQS
                 // subtracting it puts that centroid at the origin. With ring 3.82 and half angle
                 // 0.785, shift = 3.82 * 0.707 / 0.785 = 3.44, leaving the middle of the arc at x =
                 // 0.38.
-                shift = ring * Math.Sin(half) / half;
-                sinHalf = Math.Sin(half);
-                cosHalf = Math.Cos(half);
+                shift = ring * Math.Sin(halfAngle) / halfAngle;
+                sinHalf = Math.Sin(halfAngle);
+                cosHalf = Math.Cos(halfAngle);
             }
 
             // Samples 201 points of the middle line to find the one farthest from the origin.
