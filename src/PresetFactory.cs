@@ -80,7 +80,7 @@ namespace PolyhedronPQS
             {
                 shape = new RotatedShape(shape, rotX, rotY, rotZ);
             }
-            notes = n.Count > 0 ? string.Join("; ", n.ToArray()) : null;
+            notes = n.Count > 0 ? string.Join("; ", n) : null;
             return shape;
         }
 
@@ -117,13 +117,13 @@ namespace PolyhedronPQS
             if (steps < 3)
             {
                 notes.Add(name + " = " + steps + " cannot make a closed shape (use 0 for round, or 3 to " +
-                    64 + "). Using round");
+                    PresetShape.MaxSteps + "). Using round");
                 return 0;
             }
-            // Any count from 3 to 64 is kept as given.
-            if (steps > 64)
+            // Any count from 3 to MaxSteps is kept as given.
+            if (steps > PresetShape.MaxSteps)
             {
-                notes.Add(name + " = " + steps + " is above the limit of " + 64 +
+                notes.Add(name + " = " + steps + " is above the limit of " + PresetShape.MaxSteps +
                     ". Using round");
                 return 0;
             }

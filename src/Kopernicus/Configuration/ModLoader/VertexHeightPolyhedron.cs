@@ -76,7 +76,7 @@ namespace Kopernicus.Configuration.ModLoader
             // With no preset nodes this is the empty string. Invalidate comes after presetText and
             // every setting are written, so the cached shape is dropped only once the final values
             // are in place.
-            Mod.presetText = string.Join("\n", lines.ToArray());
+            Mod.presetText = string.Join("\n", lines);
             Mod.Invalidate();
 
             // Dump the settings as the mod received them, so a wrong value is
@@ -185,7 +185,7 @@ namespace Kopernicus.Configuration.ModLoader
                 }
                 else
                 {
-                    UnityEngine.Debug.LogWarning("[PolyhedronPQS] " + problem + ", using " + 5d);
+                    UnityEngine.Debug.LogWarning("[PolyhedronPQS] " + problem + ", using " + PQSMod_VertexHeightPolyhedron.MaxUniformity);
                 }
             }
         }
