@@ -7,8 +7,6 @@
  */
 using System;
 
-using HarmonyLib;
-
 using UnityEngine;
 
 namespace PolyhedronPQS
