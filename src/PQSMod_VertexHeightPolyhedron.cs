@@ -179,7 +179,7 @@ namespace PolyhedronPQS
         /// </summary>
         private void Build()
         {
-            PolyhedronModel built = null;
+            PolyhedronModel result = null;
 
             try
             {
@@ -194,7 +194,7 @@ namespace PolyhedronPQS
                 {
                     UnityEngine.Debug.Log("[PolyhedronPQS] " +
                         (sphere != null ? sphere.name : "unknown body") + ": no shape (preset " +
-                        geometricPreset.ToString() + ", faces " + faces + ", uniformity " +
+                        geometricPreset + ", faces " + faces + ", uniformity " +
                         uniformity + "), staying a sphere");
                 }
 
@@ -221,7 +221,7 @@ namespace PolyhedronPQS
 
                     if (m.IsValid)
                     {
-                        built = m;
+                        result = m;
                         UnityEngine.Debug.Log("[PolyhedronPQS] " +
                             (sphere != null ? sphere.name : "unknown body") + ": built " +
                             (geometricPreset != GeometricPreset.None ? geometricPreset.ToString() : faces + " faces") +
@@ -244,9 +244,9 @@ namespace PolyhedronPQS
             }
 
             // The model is stored before the flag is set, so a reader that sees built as true also
-            // sees the model; the local named built holds the result, not the flag.
-            model = built;
-            this.built = true;
+            // sees the model.
+            model = result;
+            built = true;
         }
 
         /// <summary>
@@ -428,13 +428,13 @@ namespace PolyhedronPQS
             // Fractional height above the local flat surface: 0 on the surface, negative below it.
             double outwardness = d / flatRadius - 1.0;
 
-            double t1 = 1.0;
+            double surfaceWeight = 1.0;
             if (outwardness > 0.0)
             {
                 double l = outwardness / fadeHeight;
                 // Smoothstep from 1 on the surface to 0 at the fade height: fade 0.25 and
-                // outwardness 0.125 give l = 0.5 and t1 = 0.5.
-                t1 = l >= 1.0 ? 0.0 : 1.0 - l * l * (3.0 - 2.0 * l);
+                // outwardness 0.125 give l = 0.5 and surfaceWeight = 0.5.
+                surfaceWeight = l >= 1.0 ? 0.0 : 1.0 - l * l * (3.0 - 2.0 * l);
             }
 
             double gm = body.gMagnitudeAtCenter;
@@ -448,7 +448,7 @@ namespace PolyhedronPQS
             double withinY = -dy / d * sphereMag;
             double withinZ = -dz / d * sphereMag;
 
-            if (t1 <= 0.0)
+            if (surfaceWeight <= 0.0)
             {
                 // Past the fade band but outside the reference sphere, stock gravity applies.
                 if (d >= reference)
@@ -465,7 +465,7 @@ namespace PolyhedronPQS
             // smoother surface than the terrain.
             m.Shape.Normal(ox, oy, oz, m.GravityExponent, out nx, out ny, out nz);
 
-            UnityEngine.Vector3 localNormal = t.TransformDirection(new UnityEngine.Vector3((float)nx, (float)ny, (float)nz));
+            UnityEngine.Vector3 worldNormal = t.TransformDirection(new UnityEngine.Vector3((float)nx, (float)ny, (float)nz));
 
             // Surface strength is the reference sphere's surface gravity times
             // surfaceGravityScale, the same on every face.
@@ -477,22 +477,22 @@ namespace PolyhedronPQS
             // The surface pull falls with the square of that ratio.
             double scale = distanceScale * distanceScale;
 
-            double surfaceX = -localNormal.x * surfaceMag * scale;
-            double surfaceY = -localNormal.y * surfaceMag * scale;
-            double surfaceZ = -localNormal.z * surfaceMag * scale;
+            double surfaceX = -worldNormal.x * surfaceMag * scale;
+            double surfaceY = -worldNormal.y * surfaceMag * scale;
+            double surfaceZ = -worldNormal.z * surfaceMag * scale;
 
-            if (t1 >= 1.0)
+            if (surfaceWeight >= 1.0)
             {
                 result = new Vector3d(surfaceX, surfaceY, surfaceZ);
                 return true;
             }
 
-            // Linear blend by t1, so the pull turns gradually from the surface normal toward the
+            // Linear blend by surfaceWeight, so the pull turns gradually from the surface normal toward the
             // centre.
             result = new Vector3d(
-                withinX + (surfaceX - withinX) * t1,
-                withinY + (surfaceY - withinY) * t1,
-                withinZ + (surfaceZ - withinZ) * t1);
+                withinX + (surfaceX - withinX) * surfaceWeight,
+                withinY + (surfaceY - withinY) * surfaceWeight,
+                withinZ + (surfaceZ - withinZ) * surfaceWeight);
 
             return true;
         }
