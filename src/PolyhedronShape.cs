@@ -206,14 +206,14 @@ namespace PolyhedronPQS
             double sumX = 0.0;
             double sumY = 0.0;
             double sumZ = 0.0;
-            double weightPower = p - 1.0;
+            double weightExponent = p - 1.0;
 
             for (int i = 0; i < nx.Length; i++)
             {
                 double v = nx[i] * x + ny[i] * y + nz[i] * z;
                 if (v > 0)
                 {
-                    double w = Math.Pow(v / max, weightPower);
+                    double w = Math.Pow(v / max, weightExponent);
                     sumX += w * nx[i];
                     sumY += w * ny[i];
                     sumZ += w * nz[i];
