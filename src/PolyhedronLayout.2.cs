@@ -1,10 +1,3 @@
-using Kopernicus;
-using Kopernicus.Configuration;
-using Kopernicus.ConfigParser.Attributes;
-using Kopernicus.ConfigParser.BuiltinTypeParsers;
-using Kopernicus.ConfigParser.Enumerations;
-using UnityEngine;
-
 namespace PolyhedronPQS
 {
     public enum PolyhedronLayout

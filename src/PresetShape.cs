@@ -112,8 +112,8 @@ namespace PolyhedronPQS
 			// Two directions around the surface point
 			double u1 = Math.Abs(x) < 0.9 ? 1.0 : 0.0;
 			double u2 = Math.Abs(x) < 0.9 ? 0.0 : 1.0;
-			double eax = y * 0.0 - z * u2;
-			double eay = z * u1 - x * 0.0;
+			double eax = -z * u2;
+			double eay = z * u1;
 			double eaz = x * u2 - y * u1;
 			double na = Math.Sqrt(eax * eax + eay * eay + eaz * eaz);
 			eax /= na; eay /= na; eaz /= na;
@@ -242,7 +242,7 @@ namespace PolyhedronPQS
 				// axis is chosen as in NumericNormal.
 				double u1 = Math.Abs(x) < 0.9 ? 1.0 : 0.0;
 				double u2 = Math.Abs(x) < 0.9 ? 0.0 : 1.0;
-				double ax = y * 0.0 - z * u2, ay = z * u1 - x * 0.0, az = x * u2 - y * u1;
+				double ax = -z * u2, ay = z * u1, az = x * u2 - y * u1;
 				double al = Math.Sqrt(ax * ax + ay * ay + az * az);
 				ax /= al; ay /= al; az /= al;
 				double bx = y * az - z * ay, by = z * ax - x * az, bz = x * ay - y * ax;

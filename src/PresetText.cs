@@ -134,12 +134,12 @@ namespace PolyhedronPQS
 			string key = Key(text);
 			// These three return true with None, so switching a shape off is not an error.
 			if (key.Length == 0 || key == "none" || key == "off") return true;
-			foreach (GeometricPreset preset2 in Enum.GetValues(typeof(GeometricPreset)))
+			foreach (GeometricPreset candidate in Enum.GetValues(typeof(GeometricPreset)))
 			{
-				if (preset2 == GeometricPreset.None) continue;
-				if (Key(preset2.ToString()) == key)
+				if (candidate == GeometricPreset.None) continue;
+				if (Key(candidate.ToString()) == key)
 				{
-					preset = preset2;
+					preset = candidate;
 					return true;
 				}
 			}
