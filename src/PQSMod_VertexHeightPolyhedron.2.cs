@@ -218,8 +218,7 @@ namespace PolyhedronPQS
 
         private void Build()
         {
-            // This local shadows the field, which is why the field is written as this.built below.
-            PolyhedronModel built = null;
+            PolyhedronModel result = null;
             try
             {
                 // A value from 0 to 1. At 0 nothing is built and no face or preset warnings are
@@ -238,19 +237,19 @@ namespace PolyhedronPQS
                     // than the ground.
                     double exponent = PolyhedronShape.ExponentFor(smoothing);
                     double gravityExponent = PolyhedronShape.ExponentFor(gravitySmoothing);
-                    PolyhedronModel model = new PolyhedronModel(shape, exponent, gravityExponent);
+                    PolyhedronModel m = new PolyhedronModel(shape, exponent, gravityExponent);
                     // At exactly 1 the raw shape is used. Below 1 it is blended toward a sphere
                     // whose radius matches the fit radius, and the blend is checked again.
-                    if (model.IsValid && amount < 1)
+                    if (m.IsValid && amount < 1)
                     {
-                        double wanted = fit == PolyhedronFit.Circumradius ? model.MaxRadius : model.MinRadius;
-                        IShape blended = new BlendedShape(shape, amount, wanted, model.MaxRadius, model.MinRadius, model.Bound);
+                        double wanted = fit == PolyhedronFit.Circumradius ? m.MaxRadius : m.MinRadius;
+                        IShape blended = new BlendedShape(shape, amount, wanted, m.MaxRadius, m.MinRadius, m.Bound);
 
-                        model = new PolyhedronModel(blended, exponent, gravityExponent);
+                        m = new PolyhedronModel(blended, exponent, gravityExponent);
                     }
-                    if (model.IsValid)
+                    if (m.IsValid)
                     {
-                        built = model;
+                        result = m;
                     }
                     else
                     {
@@ -269,8 +268,8 @@ namespace PolyhedronPQS
 
             // The model must be stored before built. In the other order, another thread could see
             // built as true and read a stale model.
-            model = built;
-            this.built = true;
+            model = result;
+            built = true;
         }
 
         private double Uniformity()
