@@ -487,8 +487,8 @@ namespace PolyhedronPQS
                 return true;
             }
 
-            // Linear blend by surfaceWeight, so the pull turns gradually from the surface normal toward the
-            // centre.
+            // Linear blend by surfaceWeight, so the pull turns gradually from the surface normal
+            // toward the centre.
             result = new Vector3d(
                 withinX + (surfaceX - withinX) * surfaceWeight,
                 withinY + (surfaceY - withinY) * surfaceWeight,
